@@ -14,7 +14,7 @@ namespace ALBELOR.Sys
 			Create = create;
 		}
 
-		// Lazy makes each value once, even when requests for the same key come at once.
+		// Lazy makes each value once, also for requests at once.
 		public TValue this[TKey key]
 		{
 			get

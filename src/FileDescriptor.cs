@@ -9,13 +9,13 @@ namespace ALBELOR.Sys
 	{
 		private static readonly ConcurrentDictionary<string, FileDescriptor> Descriptors = new ConcurrentDictionary<string, FileDescriptor>();
 
-		public string Path { get; private set; }
+		public string Path { get; set; }
 
-		public string MD5Hash { get; private set; }
+		public string MD5Hash { get; set; }
 
-		public long Length { get; private set; }
+		public long Length { get; set; }
 
-		public DateTime LastWriteTime { get; private set; }
+		public DateTime LastWriteTime { get; set; }
 
 		public static FileDescriptor FromPath(string fullPath)
 		{

@@ -1,5 +1,4 @@
 using ALBELOR.Net;
-using System;
 using System.Diagnostics;
 
 namespace ALBELOR.Updater
@@ -8,14 +7,9 @@ namespace ALBELOR.Updater
 	{
 		public static void Main(string[] args)
 		{
-			if (args.Length == 0)
-			{
-				Console.WriteLine("usage: <base folder> [listen url, default http://localhost:8080/] [handler prefix]");
-				return;
-			}
 			Trace.Listeners.Add(new ConsoleTraceListener());
 			Server server = new Server(args[0], args.Length > 2 ? args[2] : null);
-			new HttpServer(args.Length > 1 ? args[1] : "http://localhost:8080/", server.HandleRequest).Run();
+			HttpServer.Run(args.Length > 1 ? args[1] : "http://localhost:8080/", server.HandleRequest);
 		}
 	}
 }

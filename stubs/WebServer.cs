@@ -24,7 +24,7 @@ namespace ALBELOR.Net
 
 		public readonly string FileName;
 
-		public readonly string Parameters = "";
+		public readonly string Parameters;
 
 		public readonly string RemoteIP;
 
@@ -33,16 +33,11 @@ namespace ALBELOR.Net
 		// RootPath and FileName stay URL-encoded; Server decodes them.
 		public HttpRequest(HttpListenerRequest request)
 		{
-			string path = request.RawUrl;
-			int query = path.IndexOf('?');
-			if (query >= 0)
-			{
-				Parameters = path.Substring(query + 1);
-				path = path.Substring(0, query);
-			}
-			int fileStart = path.LastIndexOf('/') + 1;
-			RootPath = path.Substring(0, fileStart);
-			FileName = path.Substring(fileStart);
+			string[] parts = request.RawUrl.Split('?', 2);
+			int fileStart = parts[0].LastIndexOf('/') + 1;
+			RootPath = parts[0].Substring(0, fileStart);
+			FileName = parts[0].Substring(fileStart);
+			Parameters = parts.Length > 1 ? parts[1] : null;
 			RemoteIP = request.RemoteEndPoint.Address.ToString();
 			if ((request.Headers["Accept-Encoding"] ?? "").Contains("gzip"))
 			{
@@ -87,10 +82,7 @@ namespace ALBELOR.Net
 				content.CopyTo(memoryStream);
 				Content = memoryStream.ToArray();
 			}
-			if (!ContentTypes.TryGetContentType(request.FileName, out ContentType))
-			{
-				ContentType = "application/octet-stream";
-			}
+			ContentType = ContentTypes.TryGetContentType(request.FileName, out string type) ? type : ContentType;
 		}
 	}
 
@@ -101,38 +93,29 @@ namespace ALBELOR.Net
 		}
 	}
 
-	public class HttpServer
+	public static class HttpServer
 	{
-		private readonly HttpListener Listener = new HttpListener();
-
-		private readonly Func<HttpHandlerArgs, bool> Handler;
-
-		public HttpServer(string url, Func<HttpHandlerArgs, bool> handler)
+		public static void Run(string url, Func<HttpHandlerArgs, bool> handler)
 		{
-			Listener.Prefixes.Add(url);
-			Handler = handler;
-		}
-
-		public void Run()
-		{
-			Listener.Start();
-			System.Diagnostics.Trace.WriteLine("listening on " + string.Join(" ", Listener.Prefixes));
+			HttpListener listener = new HttpListener();
+			listener.Prefixes.Add(url);
+			listener.Start();
 			while (true)
 			{
-				HttpListenerContext context = Listener.GetContext();
-				Task.Run(() => Answer(context));
+				HttpListenerContext context = listener.GetContext();
+				Task.Run(() => Answer(context, handler));
 			}
 		}
 
 		// No response gives 404 and an exception 500 with its message.
-		private void Answer(HttpListenerContext context)
+		private static void Answer(HttpListenerContext context, Func<HttpHandlerArgs, bool> handler)
 		{
 			HttpListenerResponse response = context.Response;
 			HttpHandlerArgs args = new HttpHandlerArgs();
 			try
 			{
 				args.Request = new HttpRequest(context.Request);
-				if (!Handler(args) || args.Response == null)
+				if (!handler(args) || args.Response == null)
 				{
 					response.StatusCode = 404;
 					args.Response = new HttpResponse("not found");
