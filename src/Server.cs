@@ -102,8 +102,8 @@ namespace ALBELOR.Updater
 			}
 			if (string.Equals(parameters, "EnumFiles", StringComparison.InvariantCultureIgnoreCase))
 			{
-				string content2 = EnumCache[fullPath];
-				args.Response = new HttpResponse(content2);
+				string content = EnumCache[fullPath];
+				args.Response = new HttpResponse(content);
 				return true;
 			}
 			System.Diagnostics.Trace.WriteLine("updater get " + fullPath + " for " + remoteIP);
@@ -118,8 +118,8 @@ namespace ALBELOR.Updater
 				else
 				{
 					HttpResponse httpResponse = new HttpResponse();
-					SimpleFileStream content3 = new SimpleFileStream(fullPath);
-					httpResponse.AddMimeContent(request, content3);
+					SimpleFileStream content = new SimpleFileStream(fullPath);
+					httpResponse.AddMimeContent(request, content);
 					httpResponse.NoCache = true;
 					args.Response = httpResponse;
 				}
