@@ -133,7 +133,7 @@ namespace ALBELOR.Updater
 			{
 				return Array.Empty<byte>();
 			}
-			DateTime utcNow = DateTime.UtcNow;
+			DateTime start = DateTime.UtcNow;
 			using (FileStream fileStream = File.OpenRead(filePath))
 			{
 				using (MemoryStream memoryStream = new MemoryStream())
@@ -144,9 +144,9 @@ namespace ALBELOR.Updater
 						// Closing the gzip stream writes its final block, and it must happen
 						// before ToArray or the returned data is incomplete.
 						destination.Close();
-						TimeSpan timeSpan = DateTime.UtcNow - utcNow;
+						TimeSpan elapsed = DateTime.UtcNow - start;
 						byte[] result = memoryStream.ToArray();
-						System.Diagnostics.Trace.WriteLine($"gzip {filePath} {fileStream.Position} => {result.Length} in {timeSpan.TotalSeconds:N1} s");
+						System.Diagnostics.Trace.WriteLine($"gzip {filePath} {fileStream.Position} => {result.Length} in {elapsed.TotalSeconds:N1} s");
 						return result;
 					}
 				}
@@ -156,13 +156,13 @@ namespace ALBELOR.Updater
 		private static FileDescriptor[] GetFiles(string path)
 		{
 			System.Diagnostics.Trace.WriteLine("updater get files in " + path);
-			DateTime utcNow = DateTime.UtcNow;
+			DateTime start = DateTime.UtcNow;
 			// Every file under the path is listed at any depth, with paths made relative to the
 			// requested folder.
 			FileDescriptor[] result = (from f in Directory.GetFiles(path, "*", SearchOption.AllDirectories).Select(FileDescriptor.FromPath)
 			select f.WithBase(path)).ToArray();
-			TimeSpan timeSpan = DateTime.UtcNow - utcNow;
-			System.Diagnostics.Trace.WriteLine($"updater found {result.Length} files with {result.Sum((FileDescriptor fd) => fd.Length):N0} bytes in {timeSpan.TotalMilliseconds:N0} ms");
+			TimeSpan elapsed = DateTime.UtcNow - start;
+			System.Diagnostics.Trace.WriteLine($"updater found {result.Length} files with {result.Sum(fd => fd.Length):N0} bytes in {elapsed.TotalMilliseconds:N0} ms");
 			return result;
 		}
 
