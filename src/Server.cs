@@ -173,10 +173,10 @@ namespace ALBELOR.Updater
 
 		private static string EnumFiles(string path)
 		{
-			FileDescriptor[] source = GetFiles(path);
+			FileDescriptor[] files = GetFiles(path);
 			// Each line holds the relative path, MD5 hash, length and round-trip ("O") write time,
 			// separated by tabs.
-			return string.Join(Environment.NewLine, from f in source
+			return string.Join(Environment.NewLine, from f in files
 			select $"{f.Path}\t{f.MD5Hash}\t{f.Length}\t{f.LastWriteTime:O}");
 		}
 	}
